@@ -8,6 +8,7 @@ using RoR2;
 using RoR2.Orbs;
 using UnityEngine;
 using UnityEngine.Networking;
+using Idle = EntityStates.MealPrep.Idle;
 
 namespace BriviTo.CoolerMultiplayer
 {

@@ -5,6 +5,10 @@ using R2API.Utils;
 
 namespace BriviTo.CoolerMultiplayer
 {
+    /// <summary>
+    /// Registers every feature hook on load; the compatibility layers hook in only when the
+    /// matching plugin is installed.
+    /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("com.bepis.r2api")]
     [BepInDependency("com.bepis.r2api.networking")]
@@ -20,6 +24,7 @@ namespace BriviTo.CoolerMultiplayer
         public const string PluginVersion = "1.3.1";
 
         internal static ManualLogSource Log;
+        internal static bool DirectDelivery, MultiUser;
         private void Awake()
         {
             // Set first, because the Init calls that follow log IL hook failures through it.
@@ -53,6 +58,8 @@ namespace BriviTo.CoolerMultiplayer
             bool deliver = Config.Bind("Wandering Chef", "Deliver Meals To Inventory", true,
                 "Cooked items go straight into the inventory of the player who ordered them instead of dropping on the ground. Equipments will land at that player's feet so your current equipment isn't swapped out.").Value;
 
+            DirectDelivery = deliver;
+            MultiUser = shared;
             SharedPicker.Chef = shared;
             if (shared)
                 SharedChef.Init();
