@@ -39,6 +39,7 @@ namespace BriviTo.CoolerMultiplayer
             BindRemoteOpDrones();
             BindDroneGiving();
             JunkDrones.Init();
+            new HarmonyLib.Harmony(PluginGuid).CreateClassProcessor(typeof(RemoteOpAchievementPatches)).Patch();
             BindSharedDrones();
             BindMithrix();
             BindPings();
