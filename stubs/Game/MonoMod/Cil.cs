@@ -96,7 +96,15 @@ namespace MonoMod.Cil
                 // Edits can push a branch out of a short branch's reach.
                 if (opCode.OperandType == Emit.OperandType.ShortInlineBrTarget)
                     opCode = opCodes.First(o => o.Name == opCode.Name.Substring(0, opCode.Name.Length - 2));
-                object operand = instruction.Operand switch
+                object operand = instruction.Operand;
+                // Every local is declared afresh, so the short forms name theirs too.
+                if (instruction.OpCode.Code >= Code.Ldloc_0 && instruction.OpCode.Code <= Code.Stloc_3)
+                {
+                    int index = instruction.OpCode.Code - (instruction.OpCode.Code >= Code.Stloc_0 ? Code.Stloc_0 : Code.Ldloc_0);
+                    opCode = instruction.OpCode.Code >= Code.Stloc_0 ? Emit.OpCodes.Stloc : Emit.OpCodes.Ldloc;
+                    operand = Body.Variables[index];
+                }
+                operand = operand switch
                 {
                     Instruction target => LabelOf(target),
                     ILLabel label => LabelOf(label.Target),
