@@ -16,6 +16,9 @@ namespace BriviTo.CoolerMultiplayer
     [BepInDependency("com.bepis.r2api.language")]
     [BepInDependency("com.niwith.DropInMultiplayer", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.IkalaGaming.QuickRestart", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("itsschwer.HUDdleUP", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("modauthor.dropitem", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("addonauthor.dropItemAddition", BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
     public sealed class CoolerMultiplayerPlugin : BaseUnityPlugin
     {
@@ -47,6 +50,10 @@ namespace BriviTo.CoolerMultiplayer
 
             if (QuickRestartCompat.Loaded)
                 QuickRestartCompat.Init();
+            if (DropItemCompat.Loaded)
+                DropItemCompat.Init(true, true);
+            if (HUDdleUPCompat.Loaded)
+                HUDdleUPCompat.Init();
         }
 
         private void BindChef()

@@ -59,7 +59,6 @@ public static class World
         MasterCatalog.SetEntries(ContentManager.droneDefs.Select(d => d.masterPrefab).ToArray());
         BodyCatalog.SetBodyPrefabs(new[] { Commando, OperatorBody, EnforcerBody, Drone.bodyPrefab, Drone.remoteOpBody, Junk.bodyPrefab, Junk.remoteOpBody, Turret.bodyPrefab,
             Asset(RoR2BepInExPack.GameAssetPathsBetter.RoR2_Base_Engi.EngiTurretBody_prefab), Asset(RoR2BepInExPack.GameAssetPathsBetter.RoR2_Base_Treebot.ProliferationFlowerTurretBody_prefab) });
-        new GameObject("Run").AddComponent<Run>();
         new GameObject("Console").AddComponent<RoR2.Console>();
     }
 
@@ -141,6 +140,8 @@ public abstract class GameTest : IDisposable
     {
         World.Load();
         NetworkServer.active = true;
+        if (!Run.instance)
+            new GameObject("Run").AddComponent<Run>();
         before = Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).ToHashSet();
     }
 

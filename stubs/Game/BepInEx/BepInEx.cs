@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -99,7 +100,7 @@ namespace BepInEx.Bootstrap
             foreach (var file in Directory.GetFiles(Paths.PluginPath, "*.dll").OrderBy(f => f, StringComparer.Ordinal))
             {
                 Type[] types;
-                try { types = Assembly.LoadFrom(file).GetTypes(); }
+                try { types = AssemblyLoadContext.GetLoadContext(typeof(Chainloader).Assembly).LoadFromAssemblyPath(file).GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 catch (Exception e) when (e is BadImageFormatException || e is FileLoadException) { continue; }
                 foreach (var type in types.Where(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t)))
@@ -227,6 +228,9 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            var bound = entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
+            if (bound != null)
+                return bound;
             var entry = new ConfigEntry<T>
             {
                 file = this,
