@@ -51,7 +51,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
-        public string Location { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         internal Type type;
     }
@@ -111,7 +110,6 @@ namespace BepInEx.Bootstrap
                         {
                             Metadata = metadata,
                             Dependencies = type.GetCustomAttributes<BepInDependency>().ToArray(),
-                            Location = file,
                             type = type,
                         };
                 }
@@ -347,7 +345,6 @@ namespace BepInEx.Logging
         }
 
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
     }
 }

@@ -76,7 +76,6 @@ namespace RoR2.UI
         public struct SetItemIndexArgs
         {
             public ItemIndex itemIndex;
-            public int stackCount;
         }
 
         public ItemIndex itemIndex = ItemIndex.None;

@@ -203,14 +203,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public T GetComponentInChildren<T>()
-        {
-            var found = GetComponent<T>();
-            for (int i = 0; found == null && i < transform.children.Count; i++)
-                found = transform.children[i].gameObject.GetComponentInChildren<T>();
-            return found;
-        }
     }
 
     public class Component : Object
@@ -226,8 +218,6 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
     }
 
     public class Behaviour : Component
@@ -361,8 +351,6 @@ namespace UnityEngine
         public static float unscaledTime => time;
 
         public static float fixedDeltaTime => 0.02f;
-
-        public static float deltaTime => fixedDeltaTime;
 
         /// <summary>
         /// Stand-in only: runs the engine's loop for the given seconds, one fixed step a frame:

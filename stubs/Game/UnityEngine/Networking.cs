@@ -16,8 +16,6 @@ namespace UnityEngine.Networking
 
         public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
 
-        public bool IsEmpty() => Value == 0;
-
         public bool Equals(NetworkInstanceId other) => Value == other.Value;
         public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
         public override int GetHashCode() => (int)Value;
@@ -136,9 +134,6 @@ namespace UnityEngine.Networking
 
         public void Write(byte value) => writer.Write(value);
         public void Write(bool value) => writer.Write(value);
-        public void Write(int value) => writer.Write(value);
-        public void Write(ushort value) => writer.Write(value);
-        public void Write(float value) => writer.Write(value);
         public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
         public void Write(GameObject value) => Write(value && value.GetComponent<NetworkIdentity>() ? value.GetComponent<NetworkIdentity>().netId : default);
 
@@ -174,10 +169,7 @@ namespace UnityEngine.Networking
         public NetworkReader(byte[] buffer) => reader = new BinaryReader(new MemoryStream(buffer));
 
         public byte ReadByte() => reader.ReadByte();
-        public bool ReadBoolean() => reader.ReadBoolean();
-        public int ReadInt32() => reader.ReadInt32();
         public ushort ReadUInt16() => reader.ReadUInt16();
-        public float ReadSingle() => reader.ReadSingle();
         public uint ReadPackedUInt32() => (uint)reader.Read7BitEncodedInt();
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
 

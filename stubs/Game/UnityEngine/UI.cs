@@ -85,10 +85,7 @@ namespace UnityEngine.EventSystems
         void OnDrop(PointerEventData eventData);
     }
 
-    public sealed class EventSystem : Behaviour
-    {
-        public static EventSystem current { get; set; }
-    }
+    public sealed class EventSystem : Behaviour { }
 
     public class BaseEventData
     {
