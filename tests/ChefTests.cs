@@ -53,7 +53,7 @@ public class ChefTests : GameTest
     // The player uses the chef, picks the chosen options into the slots, confirms and closes the menu.
     private void Order(Player player, params int[] choices)
     {
-        chef.OnInteractionBegin(player.Interactor);
+        player.Interactor.AttemptInteraction(chef.gameObject);
         foreach (var choice in choices)
             chef.SubmitChoice(choice);
         chef.ConfirmSelection();
@@ -83,7 +83,7 @@ public class ChefTests : GameTest
         Time.Simulate(1f);
         var cooking = Machine.state;
         Assert.IsType<Cooking>(cooking);
-        chef.OnInteractionBegin(b.Interactor);
+        b.Interactor.AttemptInteraction(chef.gameObject);
         chef.ClearAllDirtyBits();
         chef.SubmitChoice(0);
         chef.SubmitChoice(1);

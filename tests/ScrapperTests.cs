@@ -27,7 +27,7 @@ public class ScrapperTests : GameTest
 
     private void Pick(Player player)
     {
-        scrapper.OnInteractionBegin(player.Interactor);
+        player.Interactor.AttemptInteraction(scrapper.gameObject);
         scrapper.SubmitChoice(0);
     }
 
@@ -65,11 +65,11 @@ public class ScrapperTests : GameTest
     public void RequestForAnItemNotHeldOrFromOutOfReachTakesNothing()
     {
         var a = Holder("A");
-        scrapper.OnInteractionBegin(a.Interactor);
+        a.Interactor.AttemptInteraction(scrapper.gameObject);
         a.Inventory.RemoveItemPermanent(Syringe.itemIndex);
         scrapper.SubmitChoice(0);
         var b = Holder("B");
-        scrapper.OnInteractionBegin(b.Interactor);
+        b.Interactor.AttemptInteraction(scrapper.gameObject);
         b.Body.transform.position = new Vector3(30f, 0f, 0f);
         scrapper.SubmitChoice(0);
         Time.Simulate(3f);
@@ -81,7 +81,7 @@ public class ScrapperTests : GameTest
     public void WalkingOutOfReachClosesTheMenu()
     {
         var a = Holder("A");
-        scrapper.OnInteractionBegin(a.Interactor);
+        a.Interactor.AttemptInteraction(scrapper.gameObject);
         Assert.Equal(a.Master, scrapper.networkUIPromptController.currentParticipantMaster);
         a.Body.transform.position = new Vector3(30f, 0f, 0f);
         Time.Simulate(0.1f);

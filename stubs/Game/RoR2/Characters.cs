@@ -123,6 +123,14 @@ namespace RoR2
 
     public sealed class Interactor : MonoBehaviour
     {
+        // A station the player uses opens its menu only when it says it is available to them.
+        public void AttemptInteraction(GameObject interactableObject)
+        {
+            var picker = interactableObject ? interactableObject.GetComponent<PickupPickerController>() : null;
+            if (picker && picker.GetInteractability(this) == Interactability.Available)
+                picker.OnInteractionBegin(this);
+        }
+
         public bool isRemoteOp
         {
             get

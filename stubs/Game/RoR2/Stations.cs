@@ -517,6 +517,13 @@ namespace EntityStates.Scrapper
     {
         public static float duration = 0.5f;
 
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            if (NetworkServer.active)
+                GetComponent<PickupPickerController>().SetAvailable(false);
+        }
+
         public override void FixedUpdate()
         {
             base.FixedUpdate();
@@ -563,7 +570,10 @@ namespace EntityStates.Scrapper
                     PickupDropletController.CreatePickupDroplet(PickupCatalog.FindPickupIndex(scrap.itemIndex), transform.position + Vector3.up, Vector3.up * 15f);
             }
             else if (fixedAge >= duration)
+            {
+                GetComponent<PickupPickerController>().SetAvailable(true);
                 outer.SetNextState(new Idle());
+            }
         }
 
         private static ItemDef ScrapFor(ItemTier tier) => tier switch
