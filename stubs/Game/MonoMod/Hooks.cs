@@ -1,7 +1,6 @@
 // Stand-in for MonoMod's generated hook classes (On.* and IL.*) for the game methods the plug-in
 // hooks: per hooked method an orig/hook delegate pair and an event, named as MonoMod names them.
 using System.Collections.Generic;
-using MonoMod.Cil;
 using MonoMod.RuntimeDetour.HookGen;
 using ES = EntityStates;
 using G = RoR2;

@@ -122,7 +122,8 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            // A required RectTransform takes the place of the object's Transform, as in Unity.
+            // Required components come first; a required RectTransform takes the place of the
+            // object's Transform, as in Unity.
             foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
                 if (!typeof(Transform).IsAssignableFrom(required.m_Type0))
                 {
