@@ -81,6 +81,8 @@ namespace EntityStates.Drone.DroneJunk
                 outer.SetNextStateToMain();
         }
 
+        // Declared on this state, where the plug-in hooks it.
+
         public override void OnExit() => base.OnExit();
     }
 }

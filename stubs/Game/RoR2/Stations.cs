@@ -416,6 +416,8 @@ namespace EntityStates.MealPrep
     {
         protected MealPrepController mealPrep => GetComponent<MealPrepController>();
 
+        // Declared on this state, where the plug-in hooks it.
+
         public override void OnEnter() => base.OnEnter();
     }
 
@@ -479,6 +481,8 @@ namespace EntityStates.MealPrep
         public PickupIndex pickupToDrop;
         public int amountToDrop;
         private int itemsDropped;
+
+        // Declared on this state, where the plug-in hooks it.
 
         public override void OnEnter() => base.OnEnter();
 
