@@ -82,7 +82,6 @@ namespace EntityStates.Drone.DroneJunk
         }
 
         // Declared on this state, where the plug-in hooks it.
-
         public override void OnExit() => base.OnExit();
     }
 }

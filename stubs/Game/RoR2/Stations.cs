@@ -417,7 +417,6 @@ namespace EntityStates.MealPrep
         protected MealPrepController mealPrep => GetComponent<MealPrepController>();
 
         // Declared on this state, where the plug-in hooks it.
-
         public override void OnEnter() => base.OnEnter();
     }
 
@@ -483,7 +482,6 @@ namespace EntityStates.MealPrep
         private int itemsDropped;
 
         // Declared on this state, where the plug-in hooks it.
-
         public override void OnEnter() => base.OnEnter();
 
         // One meal each drop interval, then back to idle.
