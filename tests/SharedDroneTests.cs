@@ -1,3 +1,4 @@
+using EntityStates.DroneTech.Weapon;
 using EntityStates.Enforcer;
 using RoR2;
 using UnityEngine;
@@ -32,17 +33,36 @@ public class SharedDroneTests : GameTest
     }
 
     [Fact]
+    public void SoleOperatorsActivateOnAnotherPlayersDroneIsTakenAndMakesHerItsLeader()
+    {
+        var op = Operator("Op");
+        var b = World.Player("B", new Vector3(10f, 0f, 0f));
+        var receiver = World.Buy(World.Drone, b.Body).GetBody().GetComponent<DroneCommandReceiver>();
+        Time.Simulate(0.1f);
+        var activate = new Activate { drone = receiver, droneController = op.Body.GetComponent<DroneTechController>() };
+        op.Body.GetComponent<EntityStateMachine>().SetNextState(activate);
+        Time.Simulate(0.1f);
+        Assert.Same(op.Body, receiver.leaderBody);
+        Assert.Equal("Activate", receiver.lastCommand);
+    }
+
+    [Fact]
     public void TwoOperatorsKeepTheirOwnDrones()
     {
         var op = Operator("Op");
-        Operator("Op2");
+        var op2 = Operator("Op2");
         var b = World.Player("B", new Vector3(10f, 0f, 0f));
         World.Buy(World.Drone, b.Body);
+        var mine = World.Buy(World.Drone, op.Body).GetBody();
+        var theirs = World.Buy(World.Drone, op2.Body).GetBody();
         var controller = op.Body.GetComponent<DroneTechController>();
+        var controller2 = op2.Body.GetComponent<DroneTechController>();
         controller.GetAllDrones();
+        controller2.GetAllDrones();
         World.Buy(World.Drone, b.Body);
         Time.Simulate(0.1f);
-        Assert.Empty(controller.drones);
+        Assert.Equal(new[] { mine }, controller.drones);
+        Assert.Equal(new[] { theirs }, controller2.drones);
     }
 
     private static CharacterBody Summon(GameObject bodyPrefab, CharacterBody owner, Vector3 position)

@@ -50,7 +50,7 @@ public static class World
         Chainloader.Start();
 
         Commando = Body("CommandoBody");
-        OperatorBody = Body("DroneTechBody", typeof(DroneTechController));
+        OperatorBody = Body("DroneTechBody", typeof(DroneTechController), typeof(EntityStateMachine));
         EnforcerBody = Body("EnforcerBody", typeof(EntityStateMachine));
         Drone = DroneDef("Gunner Drone", Body("DroneBody", typeof(DroneCommandReceiver)), Body("DroneRemoteOpBody"));
         Junk = DroneDef("Junk Drone", JunkBody("JunkDroneBody"), JunkBody("JunkDroneRemoteOpBody"));

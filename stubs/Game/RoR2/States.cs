@@ -97,7 +97,7 @@ namespace EntityStates.DroneTech.Weapon
         public override void OnEnter()
         {
             base.OnEnter();
-            if (drone && drone.leaderController == droneController)
+            if (drone)
                 drone.lastCommand = nameof(Activate);
             outer.SetNextStateToMain();
         }

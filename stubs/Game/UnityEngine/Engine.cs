@@ -9,9 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
@@ -50,8 +47,8 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Copies a game object and its children: serialized fields (public or [SerializeField]) are
-        /// copied, references into the copied tree point at the copies, the rest starts afresh.
+        /// Copies a game object and its children: public fields are copied (a list into a new list),
+        /// references into the copied tree point at the copies, the rest starts afresh.
         /// Prefabs are kept inactive, so the copy of one is made active.
         /// </summary>
         public static T Instantiate<T>(T original) where T : Object
@@ -68,13 +65,22 @@ namespace UnityEngine
         private static void CopySerializedFields(Component source, Component copy, Dictionary<Object, Object> copies)
         {
             for (var type = source.GetType(); type != typeof(Component); type = type.BaseType)
-                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (field.IsPublic || field.IsDefined(typeof(SerializeField)))
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                {
+                    var value = field.GetValue(source);
+                    if (value is IList list && value.GetType().IsGenericType)
                     {
-                        var value = field.GetValue(source);
-                        field.SetValue(copy, value is Object o && copies.TryGetValue(o, out var mapped) ? mapped : value);
+                        var copied = (IList)Activator.CreateInstance(value.GetType());
+                        foreach (var item in list)
+                            copied.Add(Mapped(item, copies));
+                        value = copied;
                     }
+                    field.SetValue(copy, Mapped(value, copies));
+                }
         }
+
+        private static object Mapped(object value, Dictionary<Object, Object> copies) =>
+            value is Object o && copies.TryGetValue(o, out var mapped) ? mapped : value;
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.live.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().Where(c => c).ToArray();
