@@ -42,7 +42,8 @@ namespace BriviTo.CoolerMultiplayer
             BindRemoteOpDrones();
             BindDroneGiving();
             JunkDrones.Init();
-            new HarmonyLib.Harmony(PluginGuid).CreateClassProcessor(typeof(RemoteOpAchievementPatches)).Patch();
+            if (RemoteOpAchievements.Ready)
+                new HarmonyLib.Harmony(PluginGuid).CreateClassProcessor(typeof(RemoteOpAchievementPatches)).Patch();
             BindSharedDrones();
             BindMithrix();
             BindPings();

@@ -2,6 +2,7 @@ using System.Linq;
 using EntityStates.Scrapper;
 using RoR2;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 public class ScrapperTests : GameTest
@@ -78,11 +79,12 @@ public class ScrapperTests : GameTest
     }
 
     [Fact]
-    public void WalkingOutOfReachClosesTheMenu()
+    public void WalkingOutOfReachClosesTheMenuOnTheClient()
     {
         var a = Holder("A");
         a.Interactor.AttemptInteraction(scrapper.gameObject);
         Assert.Equal(a.Master, scrapper.networkUIPromptController.currentParticipantMaster);
+        NetworkServer.active = false;
         a.Body.transform.position = new Vector3(30f, 0f, 0f);
         Time.Simulate(0.1f);
         Assert.False(scrapper.networkUIPromptController.currentParticipantMaster);

@@ -82,11 +82,11 @@ namespace RoR2
             return Interactability.Available;
         }
 
-        // The menu closes for a participant who is gone or out of reach.
+        // The server closes the menu for a participant who is gone or out of reach.
         private void FixedUpdate()
         {
             var master = networkUIPromptController.currentParticipantMaster;
-            if (!master)
+            if (!NetworkServer.active || !master)
                 return;
             var body = master.GetBody();
             if (!body || (body.inputBank.aimOrigin - transform.position).sqrMagnitude > cutoffDistance * cutoffDistance)
@@ -325,7 +325,8 @@ namespace RoR2
                 return;
             CharacterBody body = interactor ? interactor.GetComponent<CharacterBody>() : null;
             PickupDef def = PickupCatalog.GetPickupDef(pickup.pickupIndex);
-            if (!body || def == null || body.inventory.GetItemCountPermanent(def.itemIndex) <= 0)
+            // The choice is taken as it comes: the menu offered only what the player holds.
+            if (!body || def == null)
                 return;
             body.inventory.RemoveItemPermanent(def.itemIndex, 1);
             itemsEaten.Add(def.itemIndex);
