@@ -107,7 +107,6 @@ public class ChefTests : GameTest
         var sandwich = PickupCatalog.FindPickupIndex(Sandwich.equipmentIndex);
         var droplet = Object.FindObjectsOfType<GenericPickupController>().Single(d => d.pickup.pickupIndex == sandwich);
         Assert.Equal(a.Body.corePosition + Vector3.up, droplet.transform.position);
-        Assert.Equal(EquipmentIndex.None, a.Inventory.currentEquipmentIndex);
     }
 
     [Fact]

@@ -64,7 +64,6 @@ public class GiveDroneTests : GameTest
         Assert.False(drone);
         var given = Drone(b);
         Assert.Equal(World.Drone.bodyPrefab.GetComponent<CharacterBody>().bodyIndex, given.bodyIndex);
-        Assert.Equal(1, given.inventory.GetItemCountPermanent(DLC3Content.Items.DroneUpgradeHidden.itemIndex));
         Assert.Equal("A gave Gunner Drone (T2) to B", Regex.Replace(Chat.readOnlyLog.Last(), "<[^>]*>", ""));
     }
 

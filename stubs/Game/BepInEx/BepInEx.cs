@@ -67,12 +67,10 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = Bootstrap.Chainloader.PluginInfos[metadata.GUID];
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }

@@ -56,14 +56,7 @@ namespace R2API.Utils
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
     public sealed class NetworkCompatibility : Attribute
     {
-        public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness versionStrictness = VersionStrictness.DifferentModVersionsAreOk)
-        {
-            CompatibilityLevel = compatibility;
-            VersionStrictness = versionStrictness;
-        }
-
-        public CompatibilityLevel CompatibilityLevel { get; }
-        public VersionStrictness VersionStrictness { get; }
+        public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness versionStrictness = VersionStrictness.DifferentModVersionsAreOk) { }
     }
 }
 

@@ -184,8 +184,6 @@ namespace RoR2
 
         public uint activeEquipmentSlot, activeEquipmentSet;
 
-        public bool equipmentDisabled { get; private set; }
-
         public int GetItemCountPermanent(ItemIndex itemIndex) => itemStacks.TryGetValue(itemIndex, out var count) ? count : 0;
 
         // No item here is temporary, so the effective count is the permanent one.
@@ -222,8 +220,6 @@ namespace RoR2
 
         private EquipmentState GetEquipment(uint slot, uint set) => equipment.TryGetValue((slot, set), out var state) ? state : EquipmentState.empty;
 
-        public EquipmentIndex currentEquipmentIndex => GetEquipment(activeEquipmentSlot, activeEquipmentSet).equipmentIndex;
-
         public int equipmentSlotCount => equipment.Count == 0 ? 1 : (int)equipment.Keys.Max(k => k.slot) + 1;
 
         public int accessibleEquipmentSetCount => equipment.Count == 0 ? 1 : (int)equipment.Keys.Max(k => k.set) + 1;
@@ -241,7 +237,8 @@ namespace RoR2
                 equipment.Remove(key);
         }
 
-        public void SetEquipmentDisabled(bool disabled) => equipmentDisabled = disabled;
+        // Nothing here disables equipment, so it is always usable.
+        public void SetEquipmentDisabled(bool disabled) { }
     }
 
     public static class Language
@@ -252,13 +249,9 @@ namespace RoR2
 
     public static class ColorCatalog
     {
-        public enum ColorIndex { None, Tier1Item, Tier2Item, Tier3Item, Interactable }
+        public enum ColorIndex { Interactable }
 
-        private static readonly Color32[] colors =
-        {
-            new Color32(255, 255, 255, 255), new Color32(255, 255, 255, 255), new Color32(119, 255, 23, 255),
-            new Color32(228, 47, 47, 255), new Color32(235, 232, 122, 255),
-        };
+        private static readonly Color32[] colors = { new Color32(235, 232, 122, 255) };
 
         public static Color32 GetColor(ColorIndex colorIndex) => colors[(int)colorIndex];
     }
@@ -372,7 +365,7 @@ namespace RoR2
                 case RoR2BepInExPack.GameAssetPathsBetter.RoR2_DLC3_Drone_Tech.DroneBall_asset:
                 case RoR2BepInExPack.GameAssetPathsBetter.RoR2_DLC3_Drone_Tech.Command_asset:
                     var skill = ScriptableObject.CreateInstance<Skills.SkillDef>();
-                    skill.icon = new Sprite { name = key, texture = new Texture() };
+                    skill.icon = new Sprite { name = key };
                     return skill;
                 case RoR2BepInExPack.GameAssetPathsBetter.RoR2_Base_Drones.Turret1_asset:
                     var turret = ScriptableObject.CreateInstance<DroneDef>();

@@ -208,8 +208,6 @@ namespace RoR2
         public bool hideInCharacterSelect;
         public SkillFamily _skillFamily;
 
-        public SkillFamily skillFamily => _skillFamily;
-
         public SkillDef skillDef { get; private set; }
 
         public int stock { get; set; }

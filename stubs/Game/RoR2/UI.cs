@@ -59,7 +59,7 @@ namespace RoR2.UI
 
     public sealed class TooltipProvider : MonoBehaviour
     {
-        public string titleToken, bodyToken, overrideBodyText;
+        public string bodyToken, overrideBodyText;
 
         public string bodyText => overrideBodyText ?? Language.GetString(bodyToken);
     }
@@ -97,7 +97,6 @@ namespace RoR2.UI
             asyncRawImage.renderer.texture = new Texture { name = item ? item.name : "" };
             if (tooltipProvider)
             {
-                tooltipProvider.titleToken = item ? item.nameToken : null;
                 tooltipProvider.bodyToken = item ? item.descriptionToken : null;
                 tooltipProvider.overrideBodyText = null;
             }

@@ -105,8 +105,6 @@ namespace UnityEngine
 
         public bool activeInHierarchy => activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
 
-        public GameObject gameObject => this;
-
         public void SetActive(bool value)
         {
             if (activeSelf == value)
@@ -219,8 +217,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 
@@ -439,10 +435,7 @@ namespace UnityEngine
 
     public class Texture : Object { }
 
-    public sealed class Sprite : Object
-    {
-        public Texture texture { get; set; }
-    }
+    public sealed class Sprite : Object { }
 
     public sealed class Camera : Behaviour { }
 }

@@ -19,8 +19,6 @@ namespace UnityEngine.Networking
         public bool Equals(NetworkInstanceId other) => Value == other.Value;
         public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
         public override int GetHashCode() => (int)Value;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
         public override string ToString() => Value.ToString();
     }
 

@@ -158,8 +158,6 @@ namespace UnityEngine.Events
         /// <summary>Stand-in: what a scene saves with the event.</summary>
         public void AddPersistentListener(UnityAction call) => persistent.Add(call);
 
-        public void AddListener(UnityAction call) => listeners.Add(call);
-
         public void Invoke()
         {
             foreach (UnityAction call in Calls())
