@@ -18,9 +18,9 @@ namespace BriviTo.CoolerMultiplayer
 
         /// <summary>
         /// Blocks new StartRun calls while a delayed start is still pending, so a run never starts
-        /// twice.
+        /// twice. Holds the controller whose coroutine waits, so the block ends if it is destroyed.
         /// </summary>
-        private static bool waiting;
+        private static PreGameController waiting;
 
         internal static void Init()
         {
@@ -47,11 +47,11 @@ namespace BriviTo.CoolerMultiplayer
 
         private static IEnumerator StartWhenLoaded(On.RoR2.PreGameController.orig_StartRun orig, PreGameController self)
         {
-            waiting = true;
+            waiting = self;
             // Uses unscaled time, so a paused or slowed timescale does not stretch the limit.
             float giveUpAt = Time.unscaledTime + MaxWaitSeconds;
             yield return new WaitUntil(() => EveryoneLoaded() || Time.unscaledTime > giveUpAt);
-            waiting = false;
+            waiting = null;
             orig(self);
         }
 

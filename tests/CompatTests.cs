@@ -57,6 +57,12 @@ public class CompatTests : GameTest
             Assert.False(Run.instance);
             Time.Simulate(1f);
             Assert.True(Run.instance);
+            UnityEngine.Object.Destroy(Run.instance.gameObject);
+            lobby.StartRun();
+            UnityEngine.Object.Destroy(lobby.gameObject);
+            connection.isReady = true;
+            new GameObject("PreGame").AddComponent<PreGameController>().StartRun();
+            Assert.True(Run.instance);
         }
         finally
         {
