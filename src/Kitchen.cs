@@ -31,8 +31,8 @@ namespace BriviTo.CoolerMultiplayer {
         /// of these is running.
         /// </summary>
         public static bool IsCooking(EntityStateMachine esm) {
-            var st = esm.state;
-            return st is WaitToBeginCooking || st is Cooking || st is CookingToIdle;
+            var state = esm.state;
+            return state is WaitToBeginCooking || state is Cooking || state is CookingToIdle;
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace BriviTo.CoolerMultiplayer {
             var body = activator.GetComponent<CharacterBody>();
             if (!body || !body.inventory || !__instance.IsAffordable(itemsToTake, body)) return false;
             var inv = body.inventory;
-            var pos = activator.transform.position; var tag = __instance.gameObject;
+            var pos = activator.transform.position; var station = __instance.gameObject;
             for (int i = 0; i < itemsToTake.Length; i++) {
                 var def = PickupCatalog.GetPickupDef(itemsToTake[i]);
                 if (def == null) continue;
@@ -159,7 +159,7 @@ namespace BriviTo.CoolerMultiplayer {
                 if (def.itemIndex != ItemIndex.None) inv.RemoveItemPermanent(def.itemIndex, 1);
                 else if (def.equipmentIndex != EquipmentIndex.None) inv.RemoveEquipment(def.equipmentIndex);
                 else continue;
-                __instance.CreateItemTakenOrb(pos, tag, def.pickupIndex);
+                __instance.CreateItemTakenOrb(pos, station, def.pickupIndex);
             }
             // The orderer's master goes with the meal so it can be delivered back to that player.
             Kitchen.Enqueue(__instance, new Meal { master = body.master, pickup = reward, count = Mathf.Max(1, count) });
@@ -175,8 +175,8 @@ namespace BriviTo.CoolerMultiplayer {
             var prep = __instance.outer.gameObject;
             if (CookingToIdle.muzzleflashEffectPrefab) EffectManager.SimpleMuzzleFlash(CookingToIdle.muzzleflashEffectPrefab, prep, CookingToIdle.muzzleString, false);
             Transform muzzle = null;
-            var ml = prep.GetComponent<ModelLocator>();
-            if (ml && ml.modelTransform) { var cl = ml.modelTransform.GetComponent<ChildLocator>(); if (cl) muzzle = cl.FindChild(CookingToIdle.muzzleString); }
+            var modelLocator = prep.GetComponent<ModelLocator>();
+            if (modelLocator && modelLocator.modelTransform) { var childLocator = modelLocator.modelTransform.GetComponent<ChildLocator>(); if (childLocator) muzzle = childLocator.FindChild(CookingToIdle.muzzleString); }
             if (!muzzle) muzzle = prep.transform;
             var chef = prep.GetComponent<MealPrepController>();
             if (chef) Kitchen.ServeAll(chef, muzzle.position, muzzle.forward, __instance.pickupToDrop, __instance.amountToDrop);

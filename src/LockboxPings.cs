@@ -53,9 +53,9 @@ namespace BriviTo.CoolerMultiplayer
 
             // The names go in before the last period; a line with none gets the names and a period
             // appended.
-            int sentence = line.LastIndexOf('.');
-            return sentence >= 0
-                ? line.Insert(sentence, " (for " + holders + ")")
+            int period = line.LastIndexOf('.');
+            return period >= 0
+                ? line.Insert(period, " (for " + holders + ")")
                 : line + " (for " + holders + ").";
         }
 

@@ -19,22 +19,22 @@ namespace BriviTo.CoolerMultiplayer {
         /// </summary>
         private static Type[] Resolve(params string[] names) {
             var found = new List<Type>(names.Length);
-            var asm = typeof(BaseAchievement).Assembly;
-            for (int i = 0; i < names.Length; i++) { var t = asm.GetType(names[i], false); if (t != null) found.Add(t); }
+            var assembly = typeof(BaseAchievement).Assembly;
+            for (int i = 0; i < names.Length; i++) { var type = assembly.GetType(names[i], false); if (type != null) found.Add(type); }
             return found.ToArray();
         }
 
         /// <summary>
         /// True only while the achievement's local user's body is remote-operated.
         /// </summary>
-        internal static bool IsFlyingDrone(BaseAchievement a) {
-            var user = (LocalUser)mLocalUser.Invoke(a, null);
-            var b = user != null ? user.cachedBody : null;
-            return b && b.isRemoteOp;
+        internal static bool IsFlyingDrone(BaseAchievement achievement) {
+            var user = (LocalUser)mLocalUser.Invoke(achievement, null);
+            var body = user != null ? user.cachedBody : null;
+            return body && body.isRemoteOp;
         }
 
-        internal static bool IsBodyLocked(BaseAchievement a) {
-            return (BodyIndex)mRequiredBody.Invoke(a, null) != BodyIndex.None;
+        internal static bool IsBodyLocked(BaseAchievement achievement) {
+            return (BodyIndex)mRequiredBody.Invoke(achievement, null) != BodyIndex.None;
         }
 
         /// <summary>
@@ -46,15 +46,15 @@ namespace BriviTo.CoolerMultiplayer {
         /// A result is cached per concrete type, so the base type checks run once per achievement
         /// class.
         /// </summary>
-        internal static bool IsOutcome(Type t) {
-            bool v;
-            if (outcomeCache.TryGetValue(t, out v)) return v;
-            v = false;
+        internal static bool IsOutcome(Type type) {
+            bool outcome;
+            if (outcomeCache.TryGetValue(type, out outcome)) return outcome;
+            outcome = false;
             for (int i = 0; i < outcomeTypes.Length; i++) {
-                if (outcomeTypes[i].IsAssignableFrom(t)) { v = true; break; }
+                if (outcomeTypes[i].IsAssignableFrom(type)) { outcome = true; break; }
             }
-            outcomeCache[t] = v;
-            return v;
+            outcomeCache[type] = outcome;
+            return outcome;
         }
 
         private static readonly MethodInfo mLocalUser = typeof(BaseAchievement).GetProperty("localUser", Inst)?.GetGetMethod(true);

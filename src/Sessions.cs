@@ -177,9 +177,9 @@ namespace BriviTo.CoolerMultiplayer {
             try { action(); }
             finally {
                 swapping = null;
-                var is_ = (PickupIndex[])fIngredients.GetValue(cc);
+                var ingredients = (PickupIndex[])fIngredients.GetValue(cc);
                 // Arrays are cloned so later swaps cannot change a session's saved copy.
-                s.ingredients = is_ != null ? (PickupIndex[])is_.Clone() : s.ingredients;
+                s.ingredients = ingredients != null ? (PickupIndex[])ingredients.Clone() : s.ingredients;
                 s.options = cc.options != null ? (PickupPickerController.Option[])cc.options.Clone() : new PickupPickerController.Option[0];
                 s.possibleRecipes = fPossible.GetValue(cc);
                 s.bestFitRecipe = fBestFit.GetValue(cc);

@@ -24,7 +24,7 @@ namespace BriviTo.CoolerMultiplayer
             On.RoR2.PickupPickerController.OnInteractionBegin += OnInteractionBegin;
             On.RoR2.PickupPickerController.GetInteractability += GetInteractability;
             On.RoR2.PickupPickerController.FixedUpdate += FixedUpdate;
-            IL  .RoR2.PickupPickerController.SubmitChoice += SubmitChoiceLocally;
+            IL.RoR2.PickupPickerController.SubmitChoice += SubmitChoiceLocally;
             On.RoR2.PickupPickerController.OnPanelDestroyed += OnPanelDestroyed;
             On.RoR2.PickupPickerController.SetAvailable += SetAvailable;
         }
@@ -130,14 +130,14 @@ namespace BriviTo.CoolerMultiplayer
                 return;
             }
 
-            var forMaster = self.networkUIPromptController;
-            var master = forMaster.currentParticipantMaster;
+            var prompt = self.networkUIPromptController;
+            var master = prompt.currentParticipantMaster;
             if (!master)
                 return;
             var body = master.GetBody();
             float cutoff = self.cutoffDistance;
             if (!body || (body.inputBank.aimOrigin - self.transform.position).sqrMagnitude > cutoff * cutoff)
-                forMaster.currentParticipantMaster = null;
+                prompt.currentParticipantMaster = null;
         }
 
         static void SubmitChoiceLocally(ILContext il)
@@ -205,9 +205,9 @@ namespace BriviTo.CoolerMultiplayer
 
         internal static void Request(PickupPickerController picker, UniquePickup pickup)
         {
-            var forMaster = picker.networkUIPromptController;
-            var body = forMaster.currentParticipantMaster ? forMaster.currentParticipantMaster.GetBody() : null;
-            forMaster.currentParticipantMaster = null;
+            var prompt = picker.networkUIPromptController;
+            var body = prompt.currentParticipantMaster ? prompt.currentParticipantMaster.GetBody() : null;
+            prompt.currentParticipantMaster = null;
             if (body)
                 new ScrapRequest(picker.netId, body.netId, pickup).Send(NetworkDestination.Server);
         }
@@ -275,7 +275,7 @@ namespace BriviTo.CoolerMultiplayer
             var state = esm.nextState != null ? esm.nextState : esm.state;
             bool busy = state is EntityStates.Scrapper.WaitToBeginScrapping ||
                 state is EntityStates.Scrapper.Scrapping ||
-                state is EntityStates.Scrapper.ScrappingToIdle ast && ast.foundValidScrap;
+                state is EntityStates.Scrapper.ScrappingToIdle toIdle && toIdle.foundValidScrap;
             if (!busy)
                 esm.SetNextState(scrapping);
         }
