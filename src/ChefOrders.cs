@@ -130,8 +130,7 @@ namespace BriviTo.CoolerMultiplayer
             if (!orders || orders.pending == 0)
                 return;
 
-            EntityStateMachine esm = self.outer;
-            esm.SetNextState(new WaitToBeginCooking
+            self.outer.SetNextState(new WaitToBeginCooking
             {
                 pickupsToTake = new List<PickupIndex>(),
                 pickupToDrop = orders.orders[0].pickup,

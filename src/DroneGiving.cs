@@ -24,12 +24,12 @@ internal static class DroneGiving
     {
         RegisterMessageType<GiveRequest>();
         On.RoR2.UI.AllyCardManager.BuildFromCharacterData += RelayoutAllyCards;
-        var turret = Addressables.LoadAssetAsync<DroneDef>(RoR2_Base_Drones.Turret1_asset);
-        turret.Completed += handle => gunnerTurret = handle.Result;
-        var card = Addressables.LoadAssetAsync<GameObject>(RoR2_Base_UI.AllyCard_prefab);
-        card.Completed += handle => AddDragSource(handle.Result);
-        var strip = Addressables.LoadAssetAsync<GameObject>(RoR2_Base_UI.ScoreboardStrip_prefab);
-        strip.Completed += handle => AddDropTarget(handle.Result);
+        Addressables.LoadAssetAsync<DroneDef>(RoR2_Base_Drones.Turret1_asset).Completed += handle =>
+            gunnerTurret = handle.Result;
+        Addressables.LoadAssetAsync<GameObject>(RoR2_Base_UI.AllyCard_prefab).Completed += handle =>
+            AddDragSource(handle.Result);
+        Addressables.LoadAssetAsync<GameObject>(RoR2_Base_UI.ScoreboardStrip_prefab).Completed += handle =>
+            AddDropTarget(handle.Result);
     }
 
     private static void RelayoutAllyCards(On.RoR2.UI.AllyCardManager.orig_BuildFromCharacterData orig,

@@ -71,7 +71,7 @@ namespace BriviTo.CoolerMultiplayer
             var craft = __instance as CraftingController;
             if (!craft || !NetworkServer.active)
                 return true;
-            if (!(__instance as Behaviour).enabled)
+            if (!__instance.enabled)
                 return false;
             var master = Sessions.MasterOf(activator);
             var user = Sessions.UserOf(master);
@@ -111,9 +111,9 @@ namespace BriviTo.CoolerMultiplayer
                 prompt.messageFromClientHandler?.Invoke(netMsg.reader);
                 return false;
             }
-            var sessions = ((bool)obj.GetComponent<CraftingController>()
+            var sessions = obj.GetComponent<CraftingController>()
                 ? obj.GetComponent<Sessions>()
-                : null);
+                : null;
             var session = sessions ? sessions.Find(netMsg.conn) : null;
             if (session != null)
                 sessions.Handle(session, netMsg.reader);
@@ -174,7 +174,7 @@ namespace BriviTo.CoolerMultiplayer
         {
             // On clients the participant from a crafting station prompt is read and dropped, so a
             // session never overwrites the local view.
-            if (NetworkServer.active || !(bool)__instance.GetComponent<CraftingController>())
+            if (NetworkServer.active || !__instance.GetComponent<CraftingController>())
                 return true;
             if (initialState)
             {

@@ -211,7 +211,7 @@ namespace BriviTo.CoolerMultiplayer {
                 // The state is serialized while the session's fields are swapped in, so each
                 // player gets their own view.
                 Run(s, () => cc.OnSerialize(inner, true));
-                w.WriteBytesAndSize(inner.AsArray(), (int)inner.Position);
+                w.WriteBytesAndSize(inner.AsArray(), inner.Position);
             }
             w.FinishMessage();
             s.conn.SendWriter(w, 0);

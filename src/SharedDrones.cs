@@ -87,9 +87,8 @@ namespace BriviTo.CoolerMultiplayer
 
             foreach (string placeable in placeables)
             {
-                AsyncOperationHandle<GameObject> handle = Addressables.LoadAssetAsync<GameObject>(placeable);
                 // Keeps the prefab bodies so only their bodyIndex is compared with live minions.
-                handle.Completed += loaded => placedOnPurpose.Add(loaded.Result.GetComponent<CharacterBody>());
+                Addressables.LoadAssetAsync<GameObject>(placeable).Completed += loaded => placedOnPurpose.Add(loaded.Result.GetComponent<CharacterBody>());
             }
         }
 
