@@ -7,13 +7,8 @@ namespace BriviTo.CoolerMultiplayer
     [HarmonyLib.HarmonyPatch]
     internal static class SessionPatches
     {
-        [
-            HarmonyLib.HarmonyPatch(
-                typeof(PickupPickerController),
-                "GetInteractability"
-            ),
-            HarmonyLib.HarmonyPrefix
-        ]
+        [HarmonyLib.HarmonyPrefix]
+        [HarmonyLib.HarmonyPatch(typeof(PickupPickerController), "GetInteractability")]
         private static bool GetInteractability(
             PickupPickerController __instance,
             Interactor activator,
@@ -59,13 +54,8 @@ namespace BriviTo.CoolerMultiplayer
             return false;
         }
 
-        [
-            HarmonyLib.HarmonyPatch(
-                typeof(PickupPickerController),
-                "OnInteractionBegin"
-            ),
-            HarmonyLib.HarmonyPrefix
-        ]
+        [HarmonyLib.HarmonyPrefix]
+        [HarmonyLib.HarmonyPatch(typeof(PickupPickerController), "OnInteractionBegin")]
         private static bool OnInteractionBegin(PickupPickerController __instance, Interactor activator)
         {
             var craft = __instance as CraftingController;
@@ -91,10 +81,8 @@ namespace BriviTo.CoolerMultiplayer
             return false;
         }
 
-        [HarmonyLib.HarmonyPatch(typeof(
-            NetworkUIPromptController),
-            "HandleNetworkUIPromptMessage"
-        ), HarmonyLib.HarmonyPrefix]
+        [HarmonyLib.HarmonyPrefix]
+        [HarmonyLib.HarmonyPatch(typeof(NetworkUIPromptController), "HandleNetworkUIPromptMessage")]
         private static bool HandleMessage(NetworkMessage netMsg)
         {
             var obj = netMsg.reader.ReadGameObject();
@@ -120,10 +108,8 @@ namespace BriviTo.CoolerMultiplayer
             return false;
         }
 
-        [HarmonyLib.HarmonyPatch(typeof(
-            NetworkUIPromptController),
-            nameof(NetworkUIPromptController.SetParticipantMaster)
-        ), HarmonyLib.HarmonyPrefix]
+        [HarmonyLib.HarmonyPrefix]
+        [HarmonyLib.HarmonyPatch(typeof(NetworkUIPromptController), nameof(NetworkUIPromptController.SetParticipantMaster))]
         private static bool SetParticipantMaster(
             NetworkUIPromptController __instance,
             CharacterMaster newParticipantMaster
@@ -139,15 +125,8 @@ namespace BriviTo.CoolerMultiplayer
             return false;
         }
 
-        [
-            HarmonyLib.HarmonyPatch(
-                typeof(
-                    CraftingController
-                ),
-                nameof(CraftingController.OnSerialize)
-            ),
-            HarmonyLib.HarmonyPrefix
-        ]
+        [HarmonyLib.HarmonyPrefix]
+        [HarmonyLib.HarmonyPatch(typeof(CraftingController), nameof(CraftingController.OnSerialize))]
         private static void OnSerialize(
             CraftingController __instance,
             bool initialState
@@ -157,15 +136,8 @@ namespace BriviTo.CoolerMultiplayer
                 Sessions.MaskBroadcast(__instance);
         }
 
-        [
-            HarmonyLib.HarmonyPatch(
-                typeof(
-                    NetworkUIPromptController
-                ),
-                nameof(NetworkUIPromptController.OnDeserialize)
-            ),
-            HarmonyLib.HarmonyPrefix
-        ]
+        [HarmonyLib.HarmonyPrefix]
+        [HarmonyLib.HarmonyPatch(typeof(NetworkUIPromptController), nameof(NetworkUIPromptController.OnDeserialize))]
         private static bool PromptDeserialize(
             NetworkUIPromptController __instance,
             NetworkReader reader,
