@@ -83,8 +83,8 @@ namespace BriviTo.CoolerMultiplayer
             bool shared = Config.Bind("Scrapper", "Multiple Players At Once", true,
                 "Several players can use a scrapper at the same time.").Value;
 
-            // This is an assignment, not a comparison: it stores the flag and then tests it.
-            if (SharedPicker.Scrapper = shared)
+            SharedPicker.Scrapper = shared;
+            if (shared)
                 SharedScrapper.Init();
         }
 

@@ -142,11 +142,11 @@ namespace BriviTo.CoolerMultiplayer
             {
                 // Only the available bit is kept, so delta updates never send slot contents that
                 // other players are still picking.
-                uint value = self.syncVarDirtyBits & CraftingController.availableDirtyBit;
-                if (value != self.syncVarDirtyBits)
+                uint available = self.syncVarDirtyBits & CraftingController.availableDirtyBit;
+                if (available != self.syncVarDirtyBits)
                 {
                     self.ClearAllDirtyBits();
-                    self.SetDirtyBit(value);
+                    self.SetDirtyBit(available);
                 }
             }
 
